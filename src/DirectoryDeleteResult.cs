@@ -1,0 +1,7 @@
+namespace ZENTATIX;
+
+internal sealed class DirectoryDeleteResult
+{
+    public bool IsDeleted { get; set; }
+    public string? WarningMessage { get; set; }
+}
