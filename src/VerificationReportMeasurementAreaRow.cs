@@ -3,7 +3,7 @@ namespace ZENTATIX;
 /// <summary>
 /// One report row of verified-item totals, grouped by department and measurement area.
 /// </summary>
-internal sealed class VerificationReportRow
+internal sealed class VerificationReportMeasurementAreaRow
 {
     /// <summary>
     /// Nullable, so a row can carry no department.

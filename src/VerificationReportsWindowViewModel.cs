@@ -1,0 +1,111 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows.Input;
+using Microsoft.Data.SqlClient;
+
+namespace ZENTATIX;
+
+internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChanged
+{
+    /// <summary>
+    /// First choice of both lists: it puts null into the filter, which the service reads as no
+    /// restriction.
+    /// </summary>
+    private static readonly DirectoryLookupItem AnyItem = new() { Name = "Все" };
+
+    private readonly VerificationReportsService _service;
+    private readonly DialogService _dialogService;
+    private VerificationReportData _report = new();
+
+    public VerificationReportsWindowViewModel(VerificationReportsService service, DialogService dialogService)
+    {
+        _service = service;
+        _dialogService = dialogService;
+        LoadReportCommand = new RelayCommand(LoadReportAsync);
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public ObservableCollection<DirectoryLookupItem> CustomerItems { get; } = [AnyItem];
+
+    public ObservableCollection<DirectoryLookupItem> MeasurementAreaItems { get; } = [AnyItem];
+
+    public DirectoryLookupItem SelectedCustomer { get; set; } = AnyItem;
+
+    public DirectoryLookupItem SelectedMeasurementArea { get; set; } = AnyItem;
+
+    /// <summary>
+    /// Empty dates place no restriction.
+    /// </summary>
+    public DateTime? DateFrom { get; set; }
+
+    public DateTime? DateTo { get; set; }
+
+    public ICommand LoadReportCommand { get; }
+
+    public VerificationReportData Report
+    {
+        get => _report;
+        private set
+        {
+            _report = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Report)));
+        }
+    }
+
+    public async Task InitializeAsync()
+    {
+        var customers = await RunServiceAsync(_service.LoadCustomerItems);
+        var areas = customers is null ? null : await RunServiceAsync(_service.LoadMeasurementAreaItems);
+        if (customers is null || areas is null)
+        {
+            return;
+        }
+
+        foreach (var item in customers)
+        {
+            CustomerItems.Add(item);
+        }
+
+        foreach (var item in areas)
+        {
+            MeasurementAreaItems.Add(item);
+        }
+
+        await LoadReportAsync();
+    }
+
+    private async Task LoadReportAsync()
+    {
+        var filter = new VerificationReportFilter
+        {
+            CustomerId = SelectedCustomer == AnyItem ? null : SelectedCustomer.Id,
+            MeasurementAreaId = SelectedMeasurementArea == AnyItem ? null : SelectedMeasurementArea.Id,
+            DateFrom = DateFrom,
+            DateTo = DateTo
+        };
+
+        var report = await RunServiceAsync(() => _service.LoadReport(filter));
+        if (report is not null)
+        {
+            Report = report;
+        }
+    }
+
+    /// <summary>
+    /// The service runs off the UI thread; its errors are shown, and the window keeps working.
+    /// </summary>
+    private async Task<T?> RunServiceAsync<T>(Func<T> load)
+        where T : class
+    {
+        try
+        {
+            return await Task.Run(load);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or SqlException)
+        {
+            _dialogService.ShowError(ex.Message);
+            return default;
+        }
+    }
+}
