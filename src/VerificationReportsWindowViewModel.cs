@@ -56,8 +56,7 @@ internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChange
     public async Task InitializeAsync()
     {
         var customers = await RunServiceAsync(_service.LoadCustomerItems);
-        var areas = customers is null ? null : await RunServiceAsync(_service.LoadMeasurementAreaItems);
-        if (customers is null || areas is null)
+        if (customers is null)
         {
             return;
         }
@@ -65,6 +64,12 @@ internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChange
         foreach (var item in customers)
         {
             CustomerItems.Add(item);
+        }
+
+        var areas = await RunServiceAsync(_service.LoadMeasurementAreaItems);
+        if (areas is null)
+        {
+            return;
         }
 
         foreach (var item in areas)

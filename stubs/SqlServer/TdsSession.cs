@@ -184,18 +184,26 @@ internal sealed class TdsSession
         var parameter = new NpgsqlParameter { ParameterName = Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2)) };
         reader.ReadByte();
         var type = reader.ReadByte();
-        var maxLength = type == NVarCharType ? reader.ReadUInt16() : reader.ReadByte();
-        if (type == NVarCharType)
+        var isText = type == NVarCharType;
+        int length;
+        if (isText)
         {
+            var maxLength = reader.ReadUInt16();
             reader.ReadBytes(Collation.Length);
             if (maxLength == 0xFFFF)
             {
                 throw new NotSupportedException("nvarchar(max) parameters are not supported by the stand-in.");
             }
+
+            length = reader.ReadUInt16();
+        }
+        else
+        {
+            reader.ReadByte();
+            length = reader.ReadByte();
         }
 
-        var length = type == NVarCharType ? reader.ReadUInt16() : reader.ReadByte();
-        var isNull = type == NVarCharType ? length == 0xFFFF : length == 0;
+        var isNull = length == (isText ? 0xFFFF : 0);
         parameter.NpgsqlDbType = type switch
         {
             IntNType => NpgsqlDbType.Integer,
