@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Data.SqlTypes;
 using System.Windows.Input;
 using Microsoft.Data.SqlClient;
 
@@ -16,6 +17,9 @@ internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChange
     private readonly VerificationReportsService _service;
     private readonly DialogService _dialogService;
     private VerificationReportData _report = new();
+
+    // Counts the loads started, so that a slower earlier load cannot replace a later report.
+    private int _reportLoadCount;
 
     public VerificationReportsWindowViewModel(VerificationReportsService service, DialogService dialogService)
     {
@@ -82,6 +86,7 @@ internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChange
 
     private async Task LoadReportAsync()
     {
+        var loadNumber = ++_reportLoadCount;
         var filter = new VerificationReportFilter
         {
             CustomerId = SelectedCustomer == AnyItem ? null : SelectedCustomer.Id,
@@ -91,14 +96,16 @@ internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChange
         };
 
         var report = await RunServiceAsync(() => _service.LoadReport(filter));
-        if (report is not null)
+        if (report is not null && loadNumber == _reportLoadCount)
         {
             Report = report;
         }
     }
 
     /// <summary>
-    /// The service runs off the UI thread; its errors are shown, and the window keeps working.
+    /// The service runs off the UI thread; its errors are shown, and the window keeps working. A date
+    /// typed outside SQL Server's datetime range fails in the service too and must not end the
+    /// program.
     /// </summary>
     private async Task<T?> RunServiceAsync<T>(Func<T> load)
         where T : class
@@ -107,7 +114,7 @@ internal sealed class VerificationReportsWindowViewModel : INotifyPropertyChange
         {
             return await Task.Run(load);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or SqlException)
+        catch (Exception ex) when (ex is InvalidOperationException or SqlException or SqlTypeException or ArgumentOutOfRangeException)
         {
             _dialogService.ShowError(ex.Message);
             return default;
