@@ -27,7 +27,7 @@ internal sealed partial class PsvPrintService
             table = document.Tables(1);
             // The column count must be fixed before rows are added, because each new row copies
             // the existing column structure. Open sheets have 7 columns.
-            EnsurePsvTableLayout(table, isClosedDocument ? ClosePsvTableColumnCount : 7);
+            EnsurePsvTableLayout(table, isClosedDocument ? ClosePsvTableColumnCount : OpenPsvTableColumnCount);
 
             for (var index = 0; index < rowsToPrint.Count; index++)
             {
@@ -69,7 +69,7 @@ internal sealed partial class PsvPrintService
                     }
                     else
                     {
-                        SetCellText(addedRow, 7, row.Notes);
+                        SetCellText(addedRow, OpenPsvTableColumnCount, row.Notes);
                     }
                 }
                 finally
