@@ -1,6 +1,3 @@
-using Microsoft.Data.SqlClient;
-
-
 namespace ZENTATIX;
 
 /// <summary>

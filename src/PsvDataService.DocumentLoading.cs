@@ -1,9 +1,5 @@
 using System.Data;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Data.SqlClient;
-using WpfToolTip = System.Windows.Controls.ToolTip;
 using SqlAsync = ZENTATIX.Infrastructure.SqlAsync;
 using ZENTATIX.Infrastructure;
 
